@@ -115,6 +115,18 @@ namespace OpenVrFly
 
         private static async void RunTrialCheckLoop()
         {
+            // Polls once a minute like RunCodeCheckLoop; Fly is stopped and awaited before the
+            // process exits.
+            while (true)
+            {
+                await Task.Delay(TimeSpan.FromMinutes(1));
+                if (!CheckTrial())
+                {
+                    Console.WriteLine("Your trial has ended... sorry :(");
+                    await _fly.Finish();
+                    Environment.Exit(0);
+                }
+            }
         }
         
         private static long GetTodayTrialEndTicks()
@@ -128,7 +140,8 @@ namespace OpenVrFly
 
         private static bool CheckTrial()
         {
-            return true;
+            // The trial has ended once a trial build runs past TrialEnd.
+            return !(IsTrial && DateTime.Now > TrialEnd);
         }
 
         private static async void RunCodeCheckLoop()
