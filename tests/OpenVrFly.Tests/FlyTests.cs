@@ -15,6 +15,7 @@ namespace OpenVrFly.Tests
     {
         private const ulong Touchpad = 1UL << (int)EVRButtonId.k_EButton_Axis0;
         private const ulong Grip = 1UL << (int)EVRButtonId.k_EButton_Grip;
+        private static readonly HmdMatrix34_t Identity = new HmdMatrix34_t { m0 = 1, m5 = 1, m10 = 1 };
 
         private readonly Fly _fly = new Fly();
         private readonly CVRSystem _system;
@@ -29,12 +30,17 @@ namespace OpenVrFly.Tests
         {
             _fly.Finish().Wait();
             _system.ControllerStates[2] = default(VRControllerState_t);
-            _system.ControllerPoses[2].mDeviceToAbsoluteTracking = new HmdMatrix34_t { m0 = 1, m5 = 1, m10 = 1 };
+            _system.ControllerPoses[2].mDeviceToAbsoluteTracking = Identity;
+        }
+
+        private void Configure(params string[] settings)
+        {
+            _fly.SetConfiguration(Configuration.LoadConfiguration(ConfigurationTests.WriteFile(settings)));
         }
 
         private void Start(params string[] settings)
         {
-            _fly.SetConfiguration(Configuration.LoadConfiguration(ConfigurationTests.WriteFile(settings)));
+            Configure(settings);
             _fly.Start();
         }
 
@@ -75,9 +81,8 @@ namespace OpenVrFly.Tests
             Assert.Equal(0, OpenVR.Compositor.Alpha);
 
             await _fly.Finish();
-            var identity = new HmdMatrix34_t { m0 = 1, m5 = 1, m10 = 1 };
-            Assert.Equal(identity, Pose());
-            Assert.Equal(identity, OpenVR.ChaperoneSetup.InUse);
+            Assert.Equal(Identity, Pose());
+            Assert.Equal(Identity, OpenVR.ChaperoneSetup.InUse);
         }
 
         [Fact]
@@ -92,7 +97,7 @@ namespace OpenVrFly.Tests
             Thumb(pressed: true, touched: true);
             Assert.True(IsStill());
 
-            _fly.SetConfiguration(Configuration.LoadConfiguration(ConfigurationTests.WriteFile("ZeroPosition: Center", "EnableQuickReturn: false")));
+            Configure("ZeroPosition: Center", "EnableQuickReturn: false");
             Thumb(pressed: false, touched: true);
             Thumb(pressed: true, touched: true);
             Thumb(pressed: false, touched: true);
@@ -114,12 +119,12 @@ namespace OpenVrFly.Tests
             Assert.Equal(0, Pose().m7);
 
             Thumb(pressed: false, touched: false);
-            _fly.SetConfiguration(Configuration.LoadConfiguration(ConfigurationTests.WriteFile("HoldToFly: true", "ZeroPosition: Center")));
+            Configure("HoldToFly: true", "ZeroPosition: Center");
             Thumb(pressed: true, touched: true);
             Assert.True(Pose().m7 < 0);
 
             // Holding the grip while pointing level steers the flight level.
-            _system.ControllerPoses[2].mDeviceToAbsoluteTracking = new HmdMatrix34_t { m0 = 1, m5 = 1, m10 = 1 };
+            _system.ControllerPoses[2].mDeviceToAbsoluteTracking = Identity;
             Thumb(pressed: true, touched: true, otherButtons: Grip);
             var climbed = Pose();
             Thread.Sleep(200);
