@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using Valve.VR;
 
@@ -191,9 +192,8 @@ namespace OpenVrFly
 
 		private static float ParseFloat(string property, string value, bool canBeNegative)
 		{
-			// Parsing uses the current culture, so whether "1.5" or "1,5" is accepted depends on
-			// the machine's settings.
-			if (!float.TryParse(value, out var parsedValue)) throw NewInvalidValueException(property, value);
+			// Parsing uses the invariant culture, so "1.5" means the same on every machine.
+			if (!float.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out var parsedValue)) throw NewInvalidValueException(property, value);
 			// Zero is allowed, so UpdateDelay and MaxSpeed may be 0.
 			if (!canBeNegative && parsedValue < 0) throw NewInvalidValueException(property, value);
 			return parsedValue;

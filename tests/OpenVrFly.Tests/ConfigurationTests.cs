@@ -1,4 +1,6 @@
+using System.Globalization;
 using System.IO;
+using System.Threading;
 using Xunit;
 
 namespace OpenVrFly.Tests
@@ -24,6 +26,21 @@ namespace OpenVrFly.Tests
             Assert.Equal(ControllerButton.Touchpad, configuration.FlyButton);
             Assert.True(configuration.EnableQuickReturn);
             Assert.Equal(FlyDirections.All, configuration.PossibleFlyDirections);
+        }
+
+        [Fact]
+        public void LoadConfigurationReadsADecimalPointWhateverTheCulture()
+        {
+            var culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                Assert.Equal(1.5f, Configuration.LoadConfiguration(WriteFile("MaxSpeed: 1.5")).MaxSpeed);
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
+            }
         }
 
         [Theory]
