@@ -356,9 +356,10 @@ namespace OpenVrFly
 
         private static List<string> GetConfigurationFilePaths()
         {
-            // Lists the Config folder under the current working directory. Directory.GetFiles
-            // throws if that folder does not exist.
-            return Directory.GetFiles(Path.Combine(Directory.GetCurrentDirectory(), ConfigFolderName)).ToList();
+            // Lists the Config folder under the current working directory; without that folder
+            // there are no files.
+            var folder = Path.Combine(Directory.GetCurrentDirectory(), ConfigFolderName);
+            return Directory.Exists(folder) ? Directory.GetFiles(folder).ToList() : new List<string>();
         }
 
         private static void LoadConfiguration(int number)

@@ -55,10 +55,13 @@ namespace OpenVrFly.Tests
         public void SelectingAConfigurationLoadsItsFileOrKeepsThePreviousOne()
         {
             var folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName()));
+            Directory.SetCurrentDirectory(folder.FullName);
+            Assert.Contains("No custom configurations defined.", Capture("", () => InvokeProgram("LoadDefaultConfiguration")));
+            Assert.Contains("2 does not correspond to a custom configuration", Capture("", () => InvokeProgram("LoadConfiguration", 2)));
+
             var config = folder.CreateSubdirectory("Config").FullName;
             File.WriteAllText(Path.Combine(config, "2 fast.txt"), "MaxSpeed: 50");
             File.WriteAllText(Path.Combine(config, "1 broken.txt"), "HoldToFly: True");
-            Directory.SetCurrentDirectory(folder.FullName);
 
             Assert.Contains("Loaded configuration: 2 fast", Capture("", () => InvokeProgram("LoadConfiguration", 2)));
             Assert.Contains("3 does not correspond to a custom configuration", Capture("", () => InvokeProgram("LoadConfiguration", 3)));
