@@ -326,7 +326,7 @@ namespace OpenVrFly
                 // A digit maps to its number by subtraction: '3' - '0' is 3. '0' is outside the
                 // range, and only lowercase x exits.
                 if (input >= '1' && input <= '9') { LoadConfiguration(input - '0'); }
-                else if (input == 'x') { _fly.Finish().AndPropagateExceptions(); return; }
+                else if (input == 'x') { _fly.Finish().Wait(); return; }
                 else { Console.Error.WriteLine(string.Format("Invalid input: {0}", input)); }
             }
         }
