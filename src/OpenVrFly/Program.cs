@@ -336,7 +336,7 @@ namespace OpenVrFly
             var paths = GetConfigurationFilePaths();
             // The directory is listed once, here. Matching for 1 through 9 is deferred until the
             // result is enumerated and keeps that order.
-            return Util.FromTo(1, 9).Transform(n => GetConfigurationFilePath(n, paths)).Where(f => f != null);
+            return Util.FromTo(1, 9).Select(n => GetConfigurationFilePath(n, paths)).Where(f => f != null);
         }
 
         private static string GetConfigurationFilePath(int number, List<string> paths)

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Threading;
@@ -38,11 +37,6 @@ namespace OpenVrFly
             // Both ends are inclusive, so FromTo(1, 9) yields nine values.
             if (step > 0) { for (var i = start; i <= end; i += step) { yield return i; } }
             else { for (var i = start; i >= end; i += step) { yield return i; } }
-        }
-
-        public static IEnumerable<R> Transform<T, R>(this IEnumerable<T> source, Func<T, R> selector)
-        {
-            return source.Select<T, R>(selector);
         }
 
         /// <summary>
