@@ -51,7 +51,6 @@ namespace Valve.VR
 	/// Specifies a type of graphics texture (if any) should be set on a tracking reference after it is registered.
 	/// </summary>
 	public enum ETextureType
-
 	{
 		DirectX = 0, // Handle has an ID3D11Texture pointer that can be opened using OpenSharedResource
 		OpenGL = 1, // Handle has an OpenGL texture name which can be shared with wglShareLists or EGL's eglShareContexts
@@ -152,7 +151,8 @@ namespace Valve.VR
 }
 
 namespace Valve.VR
-{public struct COpenVRContext
+{
+	public struct COpenVRContext
 	{
 		/// <summary>
 		/// nint is aliased to IntPtr, so each field is pointer-sized. Field order is the native
